@@ -26,13 +26,17 @@ public sealed class UpdaterTests : IDisposable
     }
     public void Dispose()
     {
-        try
+        // A restarted stand-in may still be writing its started.log, so the deletion is retried.
+        for (int attempt = 0; attempt < 20 && Directory.Exists(_root); attempt++)
         {
-            Directory.Delete(_root, recursive: true);
-        }
-        catch (IOException)
-        {
-            // A restarted stand-in may still be writing its started.log.
+            try
+            {
+                Directory.Delete(_root, recursive: true);
+            }
+            catch (IOException)
+            {
+                Thread.Sleep(100);
+            }
         }
     }
     [Fact]
